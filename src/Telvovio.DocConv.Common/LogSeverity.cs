@@ -1,0 +1,8 @@
+namespace Telvovio.DocConv.Common
+{
+    public enum LogSeverity
+    {
+        Debug,
+        Info
+    }
+}

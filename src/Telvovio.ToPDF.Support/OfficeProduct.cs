@@ -1,0 +1,8 @@
+namespace Telvovio.ToPDF.Support
+{
+    public enum OfficeProduct
+    {
+        Word,
+        Excel
+    }
+}
