@@ -46,8 +46,10 @@ namespace Telvovio.MSOffice.Interop
                     }
                     if (key == null)
                     {
-                        key = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, RegistryView.Registry64);
-                        key = key.OpenSubKey($@"Software\Microsoft\Office\{str}\Common\FixedFormat", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
+                        using (RegistryKey baseKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, RegistryView.Registry64))
+                        {
+                            key = baseKey.OpenSubKey($@"Software\Microsoft\Office\{str}\Common\FixedFormat", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
+                        }
                     }
                     if (key != null)
                     {
@@ -60,6 +62,7 @@ namespace Telvovio.MSOffice.Interop
                             last = (int) key.GetValue("LastISO19005-1");
                         }
                         key.SetValue("LastISO19005-1", num, RegistryValueKind.DWord);
+                        key.Close();
                     }
                 }
             }
@@ -163,88 +166,94 @@ namespace Telvovio.MSOffice.Interop
                     // Turn PDF/A on for this export and keep the user's earlier value in last, so
                     // it can be put back afterwards.
                     this.TrySetExcelIsoCompliance(1, out last);
-                    bool flag = false;
-                    int num2 = 5;
-                    // The loop runs once more only when flag is set by a retryable error. A
-                    // successful export clears it and leaves the loop.
-                    do
+                    try
                     {
-                        try
+                        bool flag = false;
+                        int num2 = 5;
+                        // The loop runs once more only when flag is set by a retryable error. A
+                        // successful export clears it and leaves the loop.
+                        do
                         {
-                            foreach (object obj5 in wb.Sheets)
+                            try
                             {
-                                _Worksheet worksheet = obj5 as _Worksheet;
-                                // Only the first vertical break of each sheet is checked, and only
-                                // if it is automatic. Dragging it off to the right lets the
-                                // sheet's columns stay together on a page instead of being split.
-                                // A failure here is logged and does not stop the export.
-                                if (((worksheet != null) && (worksheet.VPageBreaks.Count > 0)) && (worksheet.VPageBreaks[1].Type == XlPageBreak.xlPageBreakAutomatic))
+                                foreach (object obj5 in wb.Sheets)
                                 {
-                                    try
+                                    _Worksheet worksheet = obj5 as _Worksheet;
+                                    // Only the first vertical break of each sheet is checked, and only
+                                    // if it is automatic. Dragging it off to the right lets the
+                                    // sheet's columns stay together on a page instead of being split.
+                                    // A failure here is logged and does not stop the export.
+                                    if (((worksheet != null) && (worksheet.VPageBreaks.Count > 0)) && (worksheet.VPageBreaks[1].Type == XlPageBreak.xlPageBreakAutomatic))
                                     {
-                                        this.m_Log.WriteLn("Try to drag off page breaks", LogSeverity.Debug);
-                                        worksheet.VPageBreaks[1].DragOff(XlDirection.xlToRight, 1);
+                                        try
+                                        {
+                                            this.m_Log.WriteLn("Try to drag off page breaks", LogSeverity.Debug);
+                                            worksheet.VPageBreaks[1].DragOff(XlDirection.xlToRight, 1);
+                                        }
+                                        catch (Exception exception)
+                                        {
+                                            this.m_Log.WriteLn("failed to drag off page breaks", LogSeverity.Debug);
+                                            this.m_Log.WriteLn(exception);
+                                        }
                                     }
-                                    catch (Exception exception)
-                                    {
-                                        this.m_Log.WriteLn("failed to drag off page breaks", LogSeverity.Debug);
-                                        this.m_Log.WriteLn(exception);
-                                    }
                                 }
-                            }
-                            this.m_Log.WriteLn("ExcelApp.ActiveWorkbook.ExportAsFixedFormat", LogSeverity.Debug);
-                            wb.ExportAsFixedFormat(XlFixedFormatType.xlTypePDF, to, missing, missing, missing, missing, missing, missing, missing);
-                            flag = false;
-                        }
-                        catch (Exception exception2)
-                        {
-                            // A message carrying this code counts as the application being busy:
-                            // wait one second and retry, giving up after five attempts in total.
-                            if (exception2.Message.Contains("0x8001010A"))
-                            {
-                                flag = true;
-                                num2--;
-                                if (num2 <= 0)
-                                {
-                                    throw exception2;
-                                }
-                                Thread.Sleep(0x3e8);
-                                continue;
-                            }
-                            // The save-failure texts are matched in both Czech and English. Such a
-                            // failure gets at most one more attempt, with the PDF/A setting
-                            // switched off for that retry.
-                            if (exception2.Message.Contains("Dokument nebyl uložen. Možné příčiny: Dokument je otevřen nebo došlo při ukládání k chybě.") || (exception2.Message.Contains("Document not saved. The file may be open, or an error may have been encountered while saving") || exception2.Message.Contains("Document not saved. The document may be open, or an error may have been encountered when saving.")))
-                            {
-                                flag = true;
-                                num2--;
-                                if (num2 <= 0)
-                                {
-                                    throw exception2;
-                                }
-                                // Clamping to 1 means the next save failure throws. Exactly one
-                                // retry follows without the PDF/A setting.
-                                if (num2 > 1)
-                                {
-                                    num2 = 1;
-                                }
-                                this.TrySetExcelIsoCompliance(0, out int previous);
-                            }
-                            else
-                            {
+                                this.m_Log.WriteLn("ExcelApp.ActiveWorkbook.ExportAsFixedFormat", LogSeverity.Debug);
+                                wb.ExportAsFixedFormat(XlFixedFormatType.xlTypePDF, to, missing, missing, missing, missing, missing, missing, missing);
                                 flag = false;
-                                throw exception2;
+                            }
+                            catch (Exception exception2)
+                            {
+                                // A message carrying this code counts as the application being busy:
+                                // wait one second and retry, giving up after five attempts in total.
+                                if (exception2.Message.Contains("0x8001010A"))
+                                {
+                                    flag = true;
+                                    num2--;
+                                    if (num2 <= 0)
+                                    {
+                                        throw exception2;
+                                    }
+                                    Thread.Sleep(0x3e8);
+                                    continue;
+                                }
+                                // The save-failure texts are matched in both Czech and English. Such a
+                                // failure gets at most one more attempt, with the PDF/A setting
+                                // switched off for that retry.
+                                if (exception2.Message.Contains("Dokument nebyl uložen. Možné příčiny: Dokument je otevřen nebo došlo při ukládání k chybě.") || (exception2.Message.Contains("Document not saved. The file may be open, or an error may have been encountered while saving") || exception2.Message.Contains("Document not saved. The document may be open, or an error may have been encountered when saving.")))
+                                {
+                                    flag = true;
+                                    num2--;
+                                    if (num2 <= 0)
+                                    {
+                                        throw exception2;
+                                    }
+                                    // Clamping to 1 means the next save failure throws. Exactly one
+                                    // retry follows without the PDF/A setting.
+                                    if (num2 > 1)
+                                    {
+                                        num2 = 1;
+                                    }
+                                    this.TrySetExcelIsoCompliance(0, out int previous);
+                                }
+                                else
+                                {
+                                    flag = false;
+                                    throw exception2;
+                                }
                             }
                         }
+                        while (flag);
                     }
-                    while (flag);
-                    this.m_Log.WriteLn("TrySetExcleIsoCompliance", LogSeverity.Debug);
-                    // Put back the value saved before the export. If a save failure had switched
-                    // PDF/A off, this also restores it. The step is skipped when the export
-                    // throws.
-                    this.TrySetExcelIsoCompliance(last, out last);
-                    this.m_Log.WriteLn("ExcelApp.ActiveWorkbook.Close", LogSeverity.Debug);
-                    ((_Workbook) wb).Close(false, missing, missing);
+                    finally
+                    {
+                        this.m_Log.WriteLn("TrySetExcleIsoCompliance", LogSeverity.Debug);
+                        // Put back the value saved before the export, also when it throws. If a save
+                        // failure had switched PDF/A off, this also restores it. The workbook is closed
+                        // either way, so none stays open in the pooled instance.
+                        this.TrySetExcelIsoCompliance(last, out last);
+                        this.m_Log.WriteLn("ExcelApp.ActiveWorkbook.Close", LogSeverity.Debug);
+                        ((_Workbook) wb).Close(false, missing, missing);
+                    }
                     this.m_Log.WriteLn("Workbooks count: {0}", new object[] { application.Workbooks.Count });
                 }
                 finally
@@ -271,6 +280,8 @@ namespace Telvovio.MSOffice.Interop
                     DisposeProcess(this.m_LastAppProcess, this.m_Log);
                     ProcessPool.RemoveProcess(this.m_LastAppProcess);
                 }
+                // No PDF was written: the caller is told of the timeout.
+                throw;
             }
             catch (Exception exception5)
             {

@@ -48,6 +48,7 @@ namespace Telvovio.MSOffice.Interop
         private GExcelConverter m_ExcelConverter;
         private Document m_OpenedWordDoc;
         private GDocConvLog m_TimerLog;
+        private GException m_TimerError;
 
         private static readonly object Lock = new object();
         private static string[] WordExcContainForRetry = new string[] { "0x8001010A" };
@@ -202,6 +203,17 @@ namespace Telvovio.MSOffice.Interop
                         catch (Exception e)
                         {
                             log.WriteLn("Failed to get word process: {0}", e.Message);
+                        }
+
+                        // The cached instance is not reused, so it is quit before a new one takes
+                        // its place and no hidden Word is left running.
+                        try
+                        {
+                            m_WordApp.Quit();
+                        }
+                        catch (Exception qe)
+                        {
+                            log.WriteLn("Failed to quit WORD: {0}", qe.Message);
                         }
                     }
 
@@ -469,7 +481,7 @@ namespace Telvovio.MSOffice.Interop
 
             string convSource = "";
             
-            string convDest;
+            string convDest = "";
 
             try
             {
@@ -503,36 +515,36 @@ namespace Telvovio.MSOffice.Interop
             }
             catch (Exception error)
             {
-                // On failure the method leaves through the rethrow, so the temporary files below
-                // are not deleted on that path.
                 m_oLog.WriteLn("Conversion failed: " + error, true);
                 throw;
             }
-
-            // Remove all the temporary files
-            m_oLog.WriteLn("[deleting temp files]",LogSeverity.Info);
-
-            if (! String.IsNullOrEmpty(convSource) && File.Exists(convSource))
+            finally
             {
-                try
-                {
-                    File.Delete(convSource);
-                }
-                catch
-                {
-                    ;
-                }
-            }
+                // Remove all the temporary files, also after a failed conversion
+                m_oLog.WriteLn("[deleting temp files]",LogSeverity.Info);
 
-            if (File.Exists(convDest))
-            {
-                try
+                if (! String.IsNullOrEmpty(convSource) && File.Exists(convSource))
                 {
-                    File.Delete(convDest);
+                    try
+                    {
+                        File.Delete(convSource);
+                    }
+                    catch
+                    {
+                        ;
+                    }
                 }
-                catch
+
+                if (File.Exists(convDest))
                 {
-                    ;
+                    try
+                    {
+                        File.Delete(convDest);
+                    }
+                    catch
+                    {
+                        ;
+                    }
                 }
             }
         }
@@ -653,13 +665,12 @@ namespace Telvovio.MSOffice.Interop
                 //init application
                 m_OutlookApp = InitOutlook(debug, out process);
                 Microsoft.Office.Interop.Outlook.NameSpace outlookNamespace = m_OutlookApp.GetNamespace("MAPI");
-                string convertedTempFileWithDoc = GTempFiles.CreateTempFile(GTempFiles.GetTempDirectory(), ".doc");
-   
                 debug.WriteLn("Opening message", LogSeverity.Info);
                 //Get Message
                 message = outlookNamespace.OpenSharedItem(sourceDoc);
                 if (message != null)
                 {
+                    string convertedTempFileWithDoc = GTempFiles.CreateTempFile(GTempFiles.GetTempDirectory(), ".doc");
                     //save to doc
                     debug.WriteLn("Saving to doc", LogSeverity.Info);
                     // The message is saved as a Word document first, and that file goes through
@@ -880,8 +891,11 @@ namespace Telvovio.MSOffice.Interop
                     catch (Exception e)
                     {
                         m_oLog.WriteLn("Failed to quit word app at specified timeout: {0}", GDocConvLog.CreateExceptionLogMessage(e));
-                        m_oLog.WriteLn("Trying to kill word process [{0}]", wordProcess.Id);
-                        GProcessCommon.TryKillProcess(wordProcess.Id);
+                        if (wordProcess != null)
+                        {
+                            m_oLog.WriteLn("Trying to kill word process [{0}]", wordProcess.Id);
+                            GProcessCommon.TryKillProcess(wordProcess.Id);
+                        }
                     }
 
                     Marshal.FinalReleaseComObject(WordApp);
@@ -1024,7 +1038,16 @@ namespace Telvovio.MSOffice.Interop
         
         private void OutlookTimerDelegate(object objectState)
         {
-            ResolveWordWindows(m_TimerLog);
+            try
+            {
+                ResolveWordWindows(m_TimerLog);
+            }
+            catch (GException e)
+            {
+                // Thrown on the timer thread it would end the host process; OpenWordDocument
+                // throws it on the converting thread instead.
+                m_TimerError = e;
+            }
         }
 
         /// <summary>
@@ -1051,8 +1074,8 @@ namespace Telvovio.MSOffice.Interop
                         }
                         
                         // Text in a Word window saying the file is corrupt, in English or Czech,
-                        // ends the conversion with a GException instead of waiting for the
-                        // timeout.
+                        // ends the conversion with a GException, thrown by OpenWordDocument once
+                        // Open returns.
                         if (content.Contains("corrupt") || content.Contains("poškozen")) // conversion stucked because shift server has words in proc. and pdf in conv.
                         {
                             throw new GException(29500005, 29550011);
@@ -1094,6 +1117,7 @@ namespace Telvovio.MSOffice.Interop
             try
             {
                 m_TimerLog = debug;
+                m_TimerError = null;
                 // The dialog watcher starts after 1 second and runs every 500 ms until the finally
                 // block stops it.
                 timer = new Timer(OutlookTimerDelegate, null, 1000, 500);
@@ -1133,6 +1157,10 @@ namespace Telvovio.MSOffice.Interop
                 // null here.
                 timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                 timer?.Dispose();
+                if (m_TimerError != null)
+                {
+                    throw m_TimerError;
+                }
             }
         }
 
@@ -1329,6 +1357,7 @@ namespace Telvovio.MSOffice.Interop
             debug.WriteLn("GMSOFile2Pdf.ImageToPdf", LogSeverity.Info);
             Application WordApp = null;
             Process wordProcess = null;
+            Document doc = null;
             try
             {
                 object l_Unknown = Type.Missing;
@@ -1339,7 +1368,7 @@ namespace Telvovio.MSOffice.Interop
 
                 debug.WriteLn("WordApp.Documents.Add", LogSeverity.Info);
                 WordApp = InitWord(debug, out wordProcess);
-                Document doc = WordApp.Documents.Add(ref l_Unknown, ref l_Unknown, ref l_Unknown, ref l_Unknown);
+                doc = WordApp.Documents.Add(ref l_Unknown, ref l_Unknown, ref l_Unknown, ref l_Unknown);
                 // Zero margins so each picture fills the page edge to edge.
                 doc.PageSetup.BottomMargin = 0;
                 doc.PageSetup.TopMargin = 0;
@@ -1350,14 +1379,14 @@ namespace Telvovio.MSOffice.Interop
                 string sourceType = (Path.GetExtension(sourcePic).TrimStart('.')).ToLower();
                 if (sourceType == "tiff" || sourceType == "tif")
                 {
-                    Image tiffObject = Image.FromFile(sourcePic);
+                    using Image tiffObject = Image.FromFile(sourcePic);
                     // TIFF pages are inserted last to first, each at the start of the document, so
                     // they end up in their original order; every frame goes through a temporary
                     // bitmap file.
                     for (int i = tiffObject.GetFrameCount(FrameDimension.Page) - 1; i >= 0; i--)
                     {
                         tiffObject.SelectActiveFrame(FrameDimension.Page, i);
-                        Bitmap bitsTmp = new Bitmap(tiffObject);
+                        using Bitmap bitsTmp = new Bitmap(tiffObject);
 
                         string fileToInsert = GTempFiles.CreateTempFile(GTempFiles.GetTempDirectory(), ".bmp");
                         bitsTmp.Save(fileToInsert);
@@ -1406,6 +1435,12 @@ namespace Telvovio.MSOffice.Interop
             catch (Exception error)
             {
                 debug.WriteLn(error.Message + error.InnerException + error.StackTrace, true);
+                // The added document is closed unsaved, so it does not stay open in the reused
+                // Word instance.
+                if (doc != null)
+                {
+                    CloseDoc(doc);
+                }
                 throw;
             }
         }

@@ -99,6 +99,22 @@ namespace Telvovio.MSOffice.Interop.Tests
             Assert.Contains("first.csv", Convert(Source("first.csv", "a,b")));
             Assert.Contains("second.csv", Convert(Source("second.csv", "c,d")));
             Assert.Equal(before + 1, Process.GetProcessesByName("EXCEL").Length);
+
+            // A failed export closes its workbook, so the next one is alone in the pooled Excel.
+            string source = Source("third.csv", "e,f");
+            Assert.Throws<DirectoryNotFoundException>(() => m_Plugin.ToPdf(source, Path.Combine(m_Folder, "missing", "third.pdf")));
+            StringWriter log = new StringWriter();
+            TextWriter error = Console.Error;
+            Console.SetError(log);
+            try
+            {
+                Convert(Source("fourth.csv", "g,h"));
+            }
+            finally
+            {
+                Console.SetError(error);
+            }
+            Assert.Contains("Workbooks count: 0", log.ToString());
         }
 
         [Fact]
