@@ -24,31 +24,31 @@ namespace Telvovio.MSOffice.Interop
         }
 
         /// <summary>
-        /// Writes num to the per-user LastISO19005-1 registry value for the installed Office
+        /// Writes value to the per-user LastISO19005-1 registry value for the installed Office
         /// version and returns the earlier value in last. If the value was absent, last is 1; if
         /// the key cannot be found, last is 0. Errors are only logged, so a conversion never fails
         /// here.
         /// </summary>
-        private void TrySetExcelIsoCompliance(int num, out int last)
+        private void TrySetExcelIsoCompliance(int value, out int last)
         {
             last = 0;
             try
             {
-                string str;
-                if (new GSystemInformation(this.m_Log).IsOfficeProductInstalled(OfficeProduct.Excel, out str))
+                string version;
+                if (new GSystemInformation(this.m_Log).IsOfficeProductInstalled(OfficeProduct.Excel, out version))
                 {
                     // Three locations are tried in turn: the normal path, the Wow6432Node path,
                     // then the 64-bit registry view. This covers 32-bit and 64-bit layouts.
-                    RegistryKey key = Registry.CurrentUser.OpenSubKey($@"Software\Microsoft\Office\{str}\Common\FixedFormat", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
+                    RegistryKey key = Registry.CurrentUser.OpenSubKey($@"Software\Microsoft\Office\{version}\Common\FixedFormat", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
                     if (key == null)
                     {
-                        key = Registry.CurrentUser.OpenSubKey($@"Software\Wow6432Node\Microsoft\Office\{str}\Common\FixedFormat", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
+                        key = Registry.CurrentUser.OpenSubKey($@"Software\Wow6432Node\Microsoft\Office\{version}\Common\FixedFormat", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
                     }
                     if (key == null)
                     {
                         using (RegistryKey baseKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, RegistryView.Registry64))
                         {
-                            key = baseKey.OpenSubKey($@"Software\Microsoft\Office\{str}\Common\FixedFormat", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
+                            key = baseKey.OpenSubKey($@"Software\Microsoft\Office\{version}\Common\FixedFormat", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
                         }
                     }
                     if (key != null)
@@ -61,7 +61,7 @@ namespace Telvovio.MSOffice.Interop
                         {
                             last = (int) key.GetValue("LastISO19005-1");
                         }
-                        key.SetValue("LastISO19005-1", num, RegistryValueKind.DWord);
+                        key.SetValue("LastISO19005-1", value, RegistryValueKind.DWord);
                         key.Close();
                     }
                 }
@@ -83,9 +83,9 @@ namespace Telvovio.MSOffice.Interop
 
         private static GApplicationProcess<Application> GetNewProcess()
         {
-            uint num2;
-            Application application = InitExcel(new GDocConvLog(), out num2);
-            return new GApplicationProcess<Application>(Process.GetProcessById((int) num2), application);
+            uint processId;
+            Application application = InitExcel(new GDocConvLog(), out processId);
+            return new GApplicationProcess<Application>(Process.GetProcessById((int) processId), application);
         }
 
         /// <summary>
@@ -123,16 +123,16 @@ namespace Telvovio.MSOffice.Interop
                     {
                         Marshal.ReleaseComObject(process.Application);
                     }
-                    catch (Exception exception2)
+                    catch (Exception exception)
                     {
-                        log.WriteLn(exception2);
+                        log.WriteLn(exception);
                     }
                     process.Application = null;
                 }
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                log.WriteLn(exception3);
+                log.WriteLn(exception);
             }
         }
 
@@ -141,15 +141,15 @@ namespace Telvovio.MSOffice.Interop
             return ProcessPool.GetProcess(false);
         }
 
-        internal void ExcelToPdf(string sourceXls, string convertedFile, int timeoutMs)
+        internal void ExcelToPdf(string sourceXls, string convertedFile, int timeoutSeconds)
         {
             this.m_Log.WriteLn("GMSOFile2Pdf.ExcelToPdf", LogSeverity.Debug);
             this.m_LastAppProcess = null;
             try
             {
                 object missing = Type.Missing;
-                object to = convertedFile;
-                object obj4 = true;
+                object pdfFile = convertedFile;
+                object trueValue = true;
                 this.m_Log.WriteLn("ExcelApp.Workbooks.Open", LogSeverity.Debug);
                 this.m_LastAppProcess = GetApplicationFromPool();
                 this.m_Log.WriteLn("Process obtained: " + this.m_LastAppProcess.Process.Id, LogSeverity.Debug);
@@ -159,7 +159,7 @@ namespace Telvovio.MSOffice.Interop
                     // Marks the instance busy for the whole open, export and close sequence. The
                     // finally block clears the mark even on failure.
                     this.m_LastAppProcess.IsInUse = true;
-                    Workbook wb = application.Workbooks.Open(sourceXls, missing, obj4, missing, missing, missing, obj4, missing, missing, missing, missing, missing, missing, missing, missing);
+                    Workbook wb = application.Workbooks.Open(sourceXls, missing, trueValue, missing, missing, missing, trueValue, missing, missing, missing, missing, missing, missing, missing, missing);
                     this.m_Log.WriteLn("Workbooks count: {0}", new object[] { application.Workbooks.Count });
                     this.m_Log.WriteLn("TrySetExcleIsoCompliance", LogSeverity.Debug);
                     int last = 0;
@@ -168,17 +168,17 @@ namespace Telvovio.MSOffice.Interop
                     this.TrySetExcelIsoCompliance(1, out last);
                     try
                     {
-                        bool flag = false;
-                        int num2 = 5;
-                        // The loop runs once more only when flag is set by a retryable error. A
+                        bool retry = false;
+                        int attemptsLeft = 5;
+                        // The loop runs once more only when retry is set by a retryable error. A
                         // successful export clears it and leaves the loop.
                         do
                         {
                             try
                             {
-                                foreach (object obj5 in wb.Sheets)
+                                foreach (object sheet in wb.Sheets)
                                 {
-                                    _Worksheet worksheet = obj5 as _Worksheet;
+                                    _Worksheet worksheet = sheet as _Worksheet;
                                     // Only the first vertical break of each sheet is checked, and only
                                     // if it is automatic. Dragging it off to the right lets the
                                     // sheet's columns stay together on a page instead of being split.
@@ -198,20 +198,20 @@ namespace Telvovio.MSOffice.Interop
                                     }
                                 }
                                 this.m_Log.WriteLn("ExcelApp.ActiveWorkbook.ExportAsFixedFormat", LogSeverity.Debug);
-                                wb.ExportAsFixedFormat(XlFixedFormatType.xlTypePDF, to, missing, missing, missing, missing, missing, missing, missing);
-                                flag = false;
+                                wb.ExportAsFixedFormat(XlFixedFormatType.xlTypePDF, pdfFile, missing, missing, missing, missing, missing, missing, missing);
+                                retry = false;
                             }
-                            catch (Exception exception2)
+                            catch (Exception exportError)
                             {
                                 // A message carrying this code counts as the application being busy:
                                 // wait one second and retry, giving up after five attempts in total.
-                                if (exception2.Message.Contains("0x8001010A"))
+                                if (exportError.Message.Contains("0x8001010A"))
                                 {
-                                    flag = true;
-                                    num2--;
-                                    if (num2 <= 0)
+                                    retry = true;
+                                    attemptsLeft--;
+                                    if (attemptsLeft <= 0)
                                     {
-                                        throw exception2;
+                                        throw exportError;
                                     }
                                     Thread.Sleep(0x3e8);
                                     continue;
@@ -219,30 +219,30 @@ namespace Telvovio.MSOffice.Interop
                                 // The save-failure texts are matched in both Czech and English. Such a
                                 // failure gets at most one more attempt, with the PDF/A setting
                                 // switched off for that retry.
-                                if (exception2.Message.Contains("Dokument nebyl uložen. Možné příčiny: Dokument je otevřen nebo došlo při ukládání k chybě.") || (exception2.Message.Contains("Document not saved. The file may be open, or an error may have been encountered while saving") || exception2.Message.Contains("Document not saved. The document may be open, or an error may have been encountered when saving.")))
+                                if (exportError.Message.Contains("Dokument nebyl uložen. Možné příčiny: Dokument je otevřen nebo došlo při ukládání k chybě.") || (exportError.Message.Contains("Document not saved. The file may be open, or an error may have been encountered while saving") || exportError.Message.Contains("Document not saved. The document may be open, or an error may have been encountered when saving.")))
                                 {
-                                    flag = true;
-                                    num2--;
-                                    if (num2 <= 0)
+                                    retry = true;
+                                    attemptsLeft--;
+                                    if (attemptsLeft <= 0)
                                     {
-                                        throw exception2;
+                                        throw exportError;
                                     }
                                     // Clamping to 1 means the next save failure throws. Exactly one
                                     // retry follows without the PDF/A setting.
-                                    if (num2 > 1)
+                                    if (attemptsLeft > 1)
                                     {
-                                        num2 = 1;
+                                        attemptsLeft = 1;
                                     }
                                     this.TrySetExcelIsoCompliance(0, out int previous);
                                 }
                                 else
                                 {
-                                    flag = false;
-                                    throw exception2;
+                                    retry = false;
+                                    throw exportError;
                                 }
                             }
                         }
-                        while (flag);
+                        while (retry);
                     }
                     finally
                     {
@@ -261,20 +261,20 @@ namespace Telvovio.MSOffice.Interop
                     this.m_LastAppProcess.IsInUse = false;
                 }
             }
-            catch (ThreadAbortException exception3)
+            catch (ThreadAbortException exception)
             {
                 this.m_Log.WriteLn("Thread aborted!", LogSeverity.Debug);
-                this.m_Log.WriteLn(exception3);
+                this.m_Log.WriteLn(exception);
                 if (this.m_LastAppProcess != null)
                 {
                     DisposeProcess(this.m_LastAppProcess, this.m_Log);
                     ProcessPool.RemoveProcess(this.m_LastAppProcess);
                 }
             }
-            catch (TimeoutException exception4)
+            catch (TimeoutException exception)
             {
                 this.m_Log.WriteLn("Thread aborted!", LogSeverity.Debug);
-                this.m_Log.WriteLn(exception4);
+                this.m_Log.WriteLn(exception);
                 if (this.m_LastAppProcess != null)
                 {
                     DisposeProcess(this.m_LastAppProcess, this.m_Log);
@@ -283,9 +283,9 @@ namespace Telvovio.MSOffice.Interop
                 // No PDF was written: the caller is told of the timeout.
                 throw;
             }
-            catch (Exception exception5)
+            catch (Exception exception)
             {
-                this.m_Log.WriteLn(exception5);
+                this.m_Log.WriteLn(exception);
                 throw;
             }
         }
@@ -296,20 +296,20 @@ namespace Telvovio.MSOffice.Interop
         /// </summary>
         private static Application InitExcel(GDocConvLog log, out uint processId)
         {
-            Process[] processesByName = Process.GetProcessesByName("EXCEL");
+            Process[] previousProcesses = Process.GetProcessesByName("EXCEL");
             Application application = new ApplicationClass();
-            Process[] objArray2 = Process.GetProcessesByName("EXCEL");
+            Process[] currentProcesses = Process.GetProcessesByName("EXCEL");
             Win32.GetWindowThreadProcessId(new IntPtr(application.Hwnd), out processId);
             log.WriteLn("Excel application started. Process id: {0}", new object[] { processId });
             // If the window handle gives no process id, any EXCEL process that was missing from
             // the earlier list is taken instead. The first such process is used.
             if (processId <= 0)
             {
-                foreach (Process process2 in objArray2)
+                foreach (Process process in currentProcesses)
                 {
-                    if (Array.Find<Process>(processesByName, item => item.Id == process2.Id) == null)
+                    if (Array.Find(previousProcesses, item => item.Id == process.Id) == null)
                     {
-                        processId = (uint) process2.Id;
+                        processId = (uint) process.Id;
                         log.WriteLn("Process id: {0}", new object[] { processId });
                         break;
                     }
