@@ -14,7 +14,7 @@ namespace Telvovio.MSOffice.Interop
         /// <summary>
         /// One pool is shared by all converters, so instances outlive any single conversion.
         /// </summary>
-        private static readonly GProcessPool<Application> ProcessPool = new GProcessPool<Application>(new GProcessPool<Application>.GetNewApplicationProcessDelegate(GExcelConverter.GetNewProcess), new GProcessPool<Application>.DisposeApplicationProcessDelegate(GExcelConverter.DisposeProcess));
+        private static readonly GProcessPool<Application> ProcessPool = new GProcessPool<Application>(GetNewProcess, DisposeProcess);
         private GApplicationProcess<Application> m_LastAppProcess;
         private readonly GDocConvLog m_Log = new GDocConvLog();
 
@@ -102,14 +102,14 @@ namespace Telvovio.MSOffice.Interop
                 {
                     return;
                 }
-                if ((process.Process == null) || process.Process.HasExited)
+                if (process.Process == null || process.Process.HasExited)
                 {
                     return;
                 }
                 try
                 {
                     log.WriteLn("Application.Quit", LogSeverity.Debug);
-                    GProcessCommon.CallWithTimeout(() => ((_Application) process.Application).Quit(), 0x1388, log);
+                    GProcessCommon.CallWithTimeout(() => ((_Application) process.Application).Quit(), 5000, log);
                     GProcessCommon.TryToKillProcessById(process.Process.Id, log, "Excel");
                 }
                 catch (Exception exception)
@@ -160,7 +160,7 @@ namespace Telvovio.MSOffice.Interop
                     // finally block clears the mark even on failure.
                     this.m_LastAppProcess.IsInUse = true;
                     Workbook wb = application.Workbooks.Open(sourceXls, missing, trueValue, missing, missing, missing, trueValue, missing, missing, missing, missing, missing, missing, missing, missing);
-                    this.m_Log.WriteLn("Workbooks count: {0}", new object[] { application.Workbooks.Count });
+                    this.m_Log.WriteLn("Workbooks count: {0}", application.Workbooks.Count);
                     this.m_Log.WriteLn("TrySetExcleIsoCompliance", LogSeverity.Debug);
                     int last = 0;
                     // Turn PDF/A on for this export and keep the user's earlier value in last, so
@@ -183,7 +183,7 @@ namespace Telvovio.MSOffice.Interop
                                     // if it is automatic. Dragging it off to the right lets the
                                     // sheet's columns stay together on a page instead of being split.
                                     // A failure here is logged and does not stop the export.
-                                    if (((worksheet != null) && (worksheet.VPageBreaks.Count > 0)) && (worksheet.VPageBreaks[1].Type == XlPageBreak.xlPageBreakAutomatic))
+                                    if (worksheet != null && worksheet.VPageBreaks.Count > 0 && worksheet.VPageBreaks[1].Type == XlPageBreak.xlPageBreakAutomatic)
                                     {
                                         try
                                         {
@@ -213,13 +213,13 @@ namespace Telvovio.MSOffice.Interop
                                     {
                                         throw exportError;
                                     }
-                                    Thread.Sleep(0x3e8);
+                                    Thread.Sleep(1000);
                                     continue;
                                 }
                                 // The save-failure texts are matched in both Czech and English. Such a
                                 // failure gets at most one more attempt, with the PDF/A setting
                                 // switched off for that retry.
-                                if (exportError.Message.Contains("Dokument nebyl uložen. Možné příčiny: Dokument je otevřen nebo došlo při ukládání k chybě.") || (exportError.Message.Contains("Document not saved. The file may be open, or an error may have been encountered while saving") || exportError.Message.Contains("Document not saved. The document may be open, or an error may have been encountered when saving.")))
+                                if (exportError.Message.Contains("Dokument nebyl uložen. Možné příčiny: Dokument je otevřen nebo došlo při ukládání k chybě.") || exportError.Message.Contains("Document not saved. The file may be open, or an error may have been encountered while saving") || exportError.Message.Contains("Document not saved. The document may be open, or an error may have been encountered when saving."))
                                 {
                                     retry = true;
                                     attemptsLeft--;
@@ -254,7 +254,7 @@ namespace Telvovio.MSOffice.Interop
                         this.m_Log.WriteLn("ExcelApp.ActiveWorkbook.Close", LogSeverity.Debug);
                         ((_Workbook) wb).Close(false, missing, missing);
                     }
-                    this.m_Log.WriteLn("Workbooks count: {0}", new object[] { application.Workbooks.Count });
+                    this.m_Log.WriteLn("Workbooks count: {0}", application.Workbooks.Count);
                 }
                 finally
                 {
@@ -300,7 +300,7 @@ namespace Telvovio.MSOffice.Interop
             Application application = new ApplicationClass();
             Process[] currentProcesses = Process.GetProcessesByName("EXCEL");
             Win32.GetWindowThreadProcessId(new IntPtr(application.Hwnd), out processId);
-            log.WriteLn("Excel application started. Process id: {0}", new object[] { processId });
+            log.WriteLn("Excel application started. Process id: {0}", processId);
             // If the window handle gives no process id, any EXCEL process that was missing from
             // the earlier list is taken instead. The first such process is used.
             if (processId <= 0)
@@ -310,7 +310,7 @@ namespace Telvovio.MSOffice.Interop
                     if (Array.Find(previousProcesses, item => item.Id == process.Id) == null)
                     {
                         processId = (uint) process.Id;
-                        log.WriteLn("Process id: {0}", new object[] { processId });
+                        log.WriteLn("Process id: {0}", processId);
                         break;
                     }
                 }
@@ -321,7 +321,7 @@ namespace Telvovio.MSOffice.Interop
             application.Visible = false;
             log.WriteLn("DisplayAlerts", LogSeverity.Debug);
             application.DisplayAlerts = false;
-            log.WriteLn($"Excel Application {((application != null) ? "initialised" : "NOT initialised")}", LogSeverity.Debug);
+            log.WriteLn($"Excel Application {(application != null ? "initialised" : "NOT initialised")}", LogSeverity.Debug);
             // Registers the COM message filter on the calling thread.
             MessageFilter.Register();
             log.WriteLn("MessageFilter registered", LogSeverity.Debug);
