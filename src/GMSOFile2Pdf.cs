@@ -236,9 +236,9 @@ namespace Telvovio.MSOffice.Interop
                         int windowProcId = GProcessCommon.GetProcessIdByWindowTitle(guid);
                         m_WordApp.Visible = false;
 
-                        Process[] currectWordProcesses = Process.GetProcessesByName("WINWORD");
+                        Process[] currentWordProcesses = Process.GetProcessesByName("WINWORD");
 
-                        foreach (Process curr in currectWordProcesses)
+                        foreach (Process curr in currentWordProcesses)
                         {
                             bool found = false;
                             foreach (Process prev in previousWordProcesses)
@@ -253,7 +253,7 @@ namespace Telvovio.MSOffice.Interop
                                 // A new process is accepted if it owns the captioned window, or if
                                 // exactly one WINWORD process was added, so a concurrent start of
                                 // another Word does not get picked by mistake.
-                                if (curr.Id == windowProcId || previousWordProcesses.Length == currectWordProcesses.Length - 1)
+                                if (curr.Id == windowProcId || previousWordProcesses.Length == currentWordProcesses.Length - 1)
                                 {
                                     process = curr;
                                     m_CurrentWordProcessId = process.Id;
@@ -1020,23 +1020,23 @@ namespace Telvovio.MSOffice.Interop
         public delegate bool BoolAction();
 
         /// <summary>
-        /// Calls the action repeatedly without sleeping until it returns true or sleepPeriod has
+        /// Calls the action repeatedly without sleeping until it returns true or maxWait has
         /// elapsed; it always calls it at least once and returns without saying whether it
         /// succeeded.
         /// </summary>
-        private static void WaitForAction(BoolAction action, TimeSpan sleepPeriod)
+        private static void WaitForAction(BoolAction action, TimeSpan maxWait)
         {
             DateTime start = DateTime.Now;
             bool result = action();
-            TimeSpan timShpan = DateTime.Now.Subtract(start);
-            while (!result && timShpan < sleepPeriod)
+            TimeSpan elapsed = DateTime.Now.Subtract(start);
+            while (!result && elapsed < maxWait)
             {
                 result = action();
-                timShpan = DateTime.Now.Subtract(start);
+                elapsed = DateTime.Now.Subtract(start);
             }
         }
         
-        private void OutlookTimerDelegate(object objectState)
+        private void WordWindowsTimerDelegate(object objectState)
         {
             try
             {
@@ -1120,7 +1120,7 @@ namespace Telvovio.MSOffice.Interop
                 m_TimerError = null;
                 // The dialog watcher starts after 1 second and runs every 500 ms until the finally
                 // block stops it.
-                timer = new Timer(OutlookTimerDelegate, null, 1000, 500);
+                timer = new Timer(WordWindowsTimerDelegate, null, 1000, 500);
 
                 object sDoc = sourceDoc;
 
@@ -1191,7 +1191,7 @@ namespace Telvovio.MSOffice.Interop
         private void TextToPdf(string sourceDoc, string convertedFile, GDocConvLog debug)
         {
             //requested timeout is for opening, saving and exporting
-            DateTime operationTimeout = DateTime.Now;
+            DateTime operationStart = DateTime.Now;
             debug.WriteLn("Converting Word document to PDF", LogSeverity.Info);
             Application l_Word = null;
             Process l_WordProcess = null;
@@ -1213,7 +1213,7 @@ namespace Telvovio.MSOffice.Interop
                 // Polls for up to the time left of Timeout, or of 30 seconds when Timeout is 0,
                 // for the document reference set by OpenWordDocument.
                 WaitForAction(IsDocumentOpened, 
-                    TimeSpan.FromSeconds(GetRemainingTimeout(Timeout == 0 ? 30 : Timeout, operationTimeout)));
+                    TimeSpan.FromSeconds(GetRemainingTimeout(Timeout == 0 ? 30 : Timeout, operationStart)));
 
                 l_oDoc = m_OpenedWordDoc;
                 if (l_oDoc == null)
