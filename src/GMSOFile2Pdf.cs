@@ -197,7 +197,7 @@ namespace Telvovio.MSOffice.Interop
                             if (wordProcess != null && !wordProcess.HasExited)
                             {
                                 process = wordProcess;
-                                return (Application) m_WordApp;
+                                return m_WordApp;
                             }
                         }
                         catch (Exception e)
@@ -309,7 +309,7 @@ namespace Telvovio.MSOffice.Interop
                     MessageFilter.Register();
                     log.WriteLn("MessageFilter registered",LogSeverity.Info);
 
-                    return (Application) m_WordApp;
+                    return m_WordApp;
                 }
                 catch (Exception e)
                 {
@@ -345,7 +345,7 @@ namespace Telvovio.MSOffice.Interop
             
             log.WriteLn("Initializing MS Office plugin",LogSeverity.Info);
             //gexcel objects initialized when first pdf conversion occurs
-            AppDomain.CurrentDomain.ProcessExit += new EventHandler(StaticDispose);
+            AppDomain.CurrentDomain.ProcessExit += StaticDispose;
 
             errorText = "";
             string version;
@@ -606,7 +606,7 @@ namespace Telvovio.MSOffice.Interop
                 convExtens = convExtens.ToUpper();
 
                 // That converted will be converted to PDF
-                if (convExtens.ToUpper() == "MSG")
+                if (convExtens == "MSG")
                 {
                     ConvertMsgToPdf(inputFile, outFile, m_oLog);
                 }
@@ -1361,7 +1361,6 @@ namespace Telvovio.MSOffice.Interop
             try
             {
                 object l_Unknown = Type.Missing;
-                string l_sPic = sourcePic;
                 object l_ConvertedFile = convertedFile;
                 object l_True = true;
                 object l_False = false;
@@ -1376,7 +1375,7 @@ namespace Telvovio.MSOffice.Interop
                 doc.PageSetup.RightMargin = 0;
                 debug.WriteLn("doc.Shapes.AddPicture", LogSeverity.Info);
 
-                string sourceType = (Path.GetExtension(sourcePic).TrimStart('.')).ToLower();
+                string sourceType = Path.GetExtension(sourcePic).TrimStart('.').ToLower();
                 if (sourceType == "tiff" || sourceType == "tif")
                 {
                     using Image tiffObject = Image.FromFile(sourcePic);
@@ -1403,7 +1402,7 @@ namespace Telvovio.MSOffice.Interop
                 }
                 else
                 {
-                    doc.Shapes.AddPicture(l_sPic, ref l_Unknown, ref l_True, ref l_Unknown, ref l_Unknown, ref l_Unknown, ref l_Unknown, ref l_Unknown);
+                    doc.Shapes.AddPicture(sourcePic, ref l_Unknown, ref l_True, ref l_Unknown, ref l_Unknown, ref l_Unknown, ref l_Unknown, ref l_Unknown);
                 }
 
                 try
