@@ -24,10 +24,10 @@ namespace Telvovio.MSOffice.Interop
         public void ConvertToPdf(string sourceFile, string convertedFile)
         {
             this.m_Log.WriteLn("GPowerpointConverter.ConvertToPdf", LogSeverity.Debug);
-            Process[] processesByName = Process.GetProcessesByName("POWERPNT");
+            Process[] previousProcesses = Process.GetProcessesByName("POWERPNT");
             Application application = new ApplicationClass();
-            Process process = Array.Find(Process.GetProcessesByName("POWERPNT"), item => Array.Find(processesByName, previous => previous.Id == item.Id) == null);
-            this.m_Log.WriteLn("PowerPoint application started. Process id: {0}", new object[] { (process != null) ? process.Id : 0 });
+            Process process = Array.Find(Process.GetProcessesByName("POWERPNT"), item => Array.Find(previousProcesses, previous => previous.Id == item.Id) == null);
+            this.m_Log.WriteLn("PowerPoint application started. Process id: {0}", process != null ? process.Id : 0);
             try
             {
                 MessageFilter.Register();
@@ -44,7 +44,7 @@ namespace Telvovio.MSOffice.Interop
                 try
                 {
                     this.m_Log.WriteLn("Application.Quit", LogSeverity.Debug);
-                    GProcessCommon.CallWithTimeout(() => application.Quit(), 0x1388, this.m_Log);
+                    GProcessCommon.CallWithTimeout(() => application.Quit(), 5000, this.m_Log);
                 }
                 catch (Exception exception)
                 {
