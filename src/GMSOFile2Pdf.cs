@@ -207,14 +207,7 @@ namespace Telvovio.MSOffice.Interop
 
                         // The cached instance is not reused, so it is quit before a new one takes
                         // its place and no hidden Word is left running.
-                        try
-                        {
-                            m_WordApp.Quit();
-                        }
-                        catch (Exception qe)
-                        {
-                            log.WriteLn("Failed to quit WORD: {0}", qe.Message);
-                        }
+                        TryQuitWord(log);
                     }
 
                     try
@@ -319,18 +312,26 @@ namespace Telvovio.MSOffice.Interop
                     // is left behind; the exception is still rethrown.
                     if (m_WordApp != null)
                     {
-                        try
-                        {
-                            m_WordApp.Quit();
-                        }
-                        catch (Exception qe)
-                        {
-                            log.WriteLn("Failed to quit WORD: {0}", qe.Message);
-                        }
+                        TryQuitWord(log);
                     }
 
                     throw;
                 }
+            }
+        }
+
+        /// <summary>
+        /// Quits the cached Word instance; a failure is only logged.
+        /// </summary>
+        private static void TryQuitWord(GDocConvLog log)
+        {
+            try
+            {
+                m_WordApp.Quit();
+            }
+            catch (Exception qe)
+            {
+                log.WriteLn("Failed to quit WORD: {0}", qe.Message);
             }
         }
 
